@@ -4,6 +4,14 @@ using System.ComponentModel;
 
 namespace DraneLia
 {
+    public enum ProcessorFileStatus
+    {
+        Waiting,
+        Processing,
+        Done,
+        Interrupted
+    }
+
     public class ProcessorFile : INotifyPropertyChanged
     {   
         private string m_path;

@@ -25,5 +25,6 @@ namespace DraneLia
         Info      = 2,
         Warning   = 3,
         Debug     = 4,
+        All       = Error | Info | Warning | Debug,
     };
 }

@@ -7,6 +7,80 @@ using System.Threading;
 
 namespace DraneLia
 {
+    public enum PendingParamType
+    {
+        Bool,
+        Byte,
+        Double
+    }
+
+    /// <summary>
+    /// Receives the meter levels on each timer tick.
+    /// </summary>
+    public delegate void OnPresetMeterDataCallback(PresetLevels levels);
+
+    /// <summary>
+    /// Native code calls this once per preset name, with the cdecl convention.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void OnCalraraPresetCallback(string Name);
+
+    /// <summary>
+    /// Preset values as the engine reads and writes them; MainWindow looks the fields up by name.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Preset
+    {
+        public double inputgainl;
+        public double inputgainr;
+        public double wbdrive;
+        public double lodrive;
+        public double middrive;
+        public double hidrive;
+        public double bassphat;
+        public double bassdeep;
+        public double mixlow;
+        public double mixmiddle;
+        public double mixhigh;
+        public double finallimit;
+        public double outputgainl;
+        public double outputgainr;
+        public bool wbgate;
+        public bool logate;
+        public bool midgate;
+        public bool higate;
+        public uint wbrelease;
+        public uint lorelease;
+        public uint midrelease;
+        public uint hirelease;
+        public uint outputfilter;
+    }
+
+    /// <summary>
+    /// Meter levels and playback progress, in bytes of the file, reported by the engine.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct PresetLevels
+    {
+        public bool isPlaying;
+        public bool wbControl;
+        public bool loControl;
+        public bool midControl;
+        public bool hiControl;
+        public uint inL;
+        public uint inR;
+        public uint outL;
+        public uint outR;
+        public uint wbMeter;
+        public uint loMeter;
+        public uint midMeter;
+        public uint hiMeter;
+        public uint finL;
+        public uint finR;
+        public double bytesProcessed;
+        public double bytesTotal;
+    }
+
     /// <summary>
     /// A parameter change held back until processing starts; Value is boxed and cast back according
     /// to Type.

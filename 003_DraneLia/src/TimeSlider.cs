@@ -54,4 +54,29 @@ namespace DraneLia
             }
         }
     }
+
+    /// <summary>
+    /// TimeSlider with a play range, in seconds, shown as its selection; Slider keeps LowerValue
+    /// and UpperValue in order and within 0..Maximum.
+    /// </summary>
+    public class PlayRangeSlider : TimeSlider
+    {
+        public PlayRangeSlider()
+        {
+            Maximum = 0.0;
+            IsSelectionRangeEnabled = true;
+        }
+
+        public double LowerValue
+        {
+            get { return SelectionStart; }
+            set { SelectionStart = value; }
+        }
+
+        public double UpperValue
+        {
+            get { return SelectionEnd; }
+            set { SelectionEnd = value; }
+        }
+    }
 }
