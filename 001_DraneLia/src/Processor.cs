@@ -91,7 +91,7 @@ namespace DraneLia
                             mp3SampleRate,
                             mp3Channels == 1 ? "mono" : "stereo");
                     case "aac":
-                        int aacObjectType   = m_configuration.GetInt("aac_objectyype", 0);
+                        int aacObjectType   = m_configuration.GetInt("aac_objecttype", 0);
                         int aacTransport    = m_configuration.GetInt("aac_transport", 2);
                         int aacBitrate      = m_configuration.GetInt("aac_bitratekbps", 56);
                         int aacChannels     = m_configuration.GetInt("aac_channels", 2);

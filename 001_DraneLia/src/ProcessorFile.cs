@@ -145,11 +145,13 @@ namespace DraneLia
         }
         public override bool Equals(object obj)
         {
+            // An entry is always equal to itself, so a Done entry can still be removed.
+            if (ReferenceEquals(this, obj)) return true;
             if (obj != null)
             {
                 ProcessorFile other = obj as ProcessorFile;
                 // Only this entry's status is tested, not the other's; once this entry is Done,
-                // Equals always returns false, even against itself.
+                // it equals no other entry, so the same path can be added again.
                 if (other != null && other.Path == m_path && other.ProcessorInstance == m_processorInstance && m_status != ProcessorFileStatus.Done) return true;
             }
             return false;

@@ -39,7 +39,7 @@ namespace DraneLia {
             }
             if (_encoder.SelectedIndex == 2) {
                 cfg.SetStringOption("encoder", "aac");
-                int objectType = cfg.GetInt("aac_objectyype", 0);
+                int objectType = cfg.GetInt("aac_objecttype", 0);
                 int transport = cfg.GetInt("aac_transport", 2);
                 int bitrate = cfg.GetInt("aac_bitratekbps", 56);
                 int channels = cfg.GetInt("aac_channels", 2);

@@ -248,7 +248,7 @@ namespace DraneLia
 
 			        case "aac":
 
-				        int aacObjectype = m_configuration.GetInt("aac_objectyype", 0);
+				        int aacObjectype = m_configuration.GetInt("aac_objecttype", 0);
 				        int aacTransport = m_configuration.GetInt("aac_transport", 2);
 				        string aacBitrateOptions = AacBitrateOptions.GetFormatByIndex((uint)aacObjectype);
 				        string aacTransportOptions = AacBitrateOptions.GetTransportByIndex((uint)aacTransport);

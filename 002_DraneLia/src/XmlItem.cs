@@ -47,10 +47,8 @@ namespace DraneLia
                 foreach (KeyValuePair<string, XmlItem> item2 in contents)
                 {
                     XmlItem val = item2.Value.Clone();
-                    // Keys are rebuilt from val.name, which is not lower-cased for path nodes or
-                    // options created through SetOption, so a clone may key on mixed case where
-                    // the source was lower-cased.
-                    item.contents.Add(val.name, val);
+                    // Keyed as the source keyed it, so lookups by lower-cased path still find it.
+                    item.contents.Add(item2.Key, val);
                 }
             }
 

@@ -130,12 +130,15 @@ namespace DraneLia
 
         public XmlItem Load(string file)
         {
-            reader = new XmlTextReader(file);
-            // Setting XmlResolver to null stops the reader from fetching external DTDs or
-            // entities.
-            reader.XmlResolver = null;
-            XmlItem root = LoadPath("root");
-            return root;
+            // The reader is closed when the load ends, so the file can be saved again at once.
+            using (reader = new XmlTextReader(file))
+            {
+                // Setting XmlResolver to null stops the reader from fetching external DTDs or
+                // entities.
+                reader.XmlResolver = null;
+                XmlItem root = LoadPath("root");
+                return root;
+            }
         }
 
         private void WritePath(XmlItem item, TextWriter tw, int indent)
@@ -173,8 +176,8 @@ namespace DraneLia
         {
             TextWriter tw = new StreamWriter(file);
 
-            // The declaration names ISO-8859-1, but the StreamWriter writes UTF-8.
-            tw.WriteLine("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>");
+            // The declaration names UTF-8, the encoding the StreamWriter writes.
+            tw.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             tw.WriteLine("<!--Telos XML Application Options File v1.0-->");
 
             foreach (KeyValuePair<string, XmlItem> item2 in item.contents)

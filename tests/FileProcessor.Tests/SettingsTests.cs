@@ -31,5 +31,25 @@ namespace DraneLia.Tests
 
             Assert.True(settings.GetFilesAutostartOption());
         }
+
+        [Fact]
+        public void SavedInstancesLoadBackAndStaleFilesAreRemoved()
+        {
+            Settings settings = new Settings(MainFolder, AppFolder);
+            settings.Load("settings.xml");
+            string stale = Path.Combine(settings.InstancesFileFolder(), "Removed.xml");
+            File.WriteAllText(stale, "");
+            XmlItem voice = settings.CreateDefaultInstance();
+            voice.name = "Voice";
+            voice.SetStringOption("omniapreset", "Warm");
+
+            Assert.True(settings.SaveInstances(new ObservableCollection<Processor> { new Processor(voice) }));
+            Processor loaded = settings.LoadInstances().Single();
+
+            Assert.Equal("Voice", loaded.Title);
+            Assert.Equal("Warm", loaded.CalraraPresetTitle);
+            Assert.Equal("128 kbps, 44100 Hz, stereo", loaded.OutputPresetTitle);
+            Assert.False(File.Exists(stale));
+        }
     }
 }
