@@ -345,8 +345,8 @@ namespace DraneLia
         /// </summary>
         private void cbOnMeterData(PresetLevels pm)
         {
-            // Once playback has stopped, the levels are zeroed and the bar is shown full at 100 of
-            // 100 before the meters are drawn.
+            // Once playback has stopped, the levels are zeroed and the bar is shown full before
+            // the meters are drawn. Maximum stays the file's duration, the scale of the play range.
             if (!pm.isPlaying)
             {
                 StopPlayback();
@@ -354,14 +354,12 @@ namespace DraneLia
                 pm.inR = 0;
                 pm.outL = 0;
                 pm.outR = 0;
-                fileProgress.Value = 100.0;
-                fileProgress.Maximum = 100.0;
+                fileProgress.Value = fileProgress.Maximum;
             }
             else
             {
-                // While playing, progress is counted in bytes of the file.
-                fileProgress.Value = pm.bytesProcessed;
-                fileProgress.Maximum = pm.bytesTotal;
+                // While playing, the bytes processed of the file are shown as seconds of it.
+                fileProgress.Value = pm.bytesTotal > 0 ? pm.bytesProcessed * fileProgress.Maximum / pm.bytesTotal : 0.0;
             }
             meters.SetMeters(pm);
         }
