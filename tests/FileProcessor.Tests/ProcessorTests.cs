@@ -40,7 +40,7 @@ namespace DraneLia.Tests
             ProcessorFile second = new ProcessorFile("/in/a.wav", processor) { Status = ProcessorFileStatus.Done };
             ObservableCollection<ProcessorFile> files = new ObservableCollection<ProcessorFile> { first, second };
 
-            Assert.DoesNotContain(new ProcessorFile("/in/a.wav", processor), files);
+            Assert.Equal(-1, files.IndexOf(new ProcessorFile("/in/a.wav", processor)));
             Assert.True(files.Remove(second));
             Assert.Same(first, Assert.Single(files));
         }
