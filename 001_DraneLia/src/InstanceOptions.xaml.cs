@@ -172,8 +172,8 @@ namespace DraneLia
             else if (_encoder.SelectedIndex == 2)
             {
                 cfg.SetStringOption("encoder", "aac");
-                // The key is spelled "aac_objecttype", as EncoderOptions writes it; reading it under another
-                // spelling finds nothing and falls back to 0.
+                // The key is spelled "aac_objecttype", as EncoderOptions writes it; reading it
+                // under another spelling finds nothing and falls back to 0.
                 int objectType = cfg.GetInt("aac_objecttype", 0);
                 int transport = cfg.GetInt("aac_transport", 2);
                 int signaling = cfg.GetInt("aac_sbrsignaling", 0);

@@ -1,13 +1,5 @@
 #pragma warning disable 1591
 
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.IO;
-using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
-
 namespace DraneLia.Properties {
     
     
