@@ -226,10 +226,10 @@ namespace DraneLia
         // SAVE GRID COLUMN WIDTHS
         public void SetGridColumnParameters(string name, GridView grid)
         {
-            // The width is written as a double string, for example "130.5" or "NaN" for an
-            // auto-sized column, while the value is tagged int and read back with GetInt.
+            // The width is rounded to a whole number because it is read back with GetInt; an
+            // auto-sized column's "NaN" reads back as 130.
             for (int i = 0; i < grid.Columns.Count; i++)
-                cfg.SetOption(string.Format("options/grid_{0}/column{1}_width", name, i), grid.Columns[i].Width.ToString(), "int");
+                cfg.SetOption(string.Format("options/grid_{0}/column{1}_width", name, i), Math.Round(grid.Columns[i].Width).ToString(), "int");
         }
 
         // GET FILE AUTOSTART OPTION

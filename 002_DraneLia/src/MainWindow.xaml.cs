@@ -388,12 +388,14 @@ namespace DraneLia
 						// Stop all instances
 						foreach (Processor p in ProcessorsList)
 						{
-							// Only On instances are killed; WaitingToFinish instances are left to
-							// finish their file.
+							// On instances are killed; Processing ones are set to WaitingToFinish
+							// and, like those already waiting, left to finish their file.
 							if (p.Status == ProcessorStatus.On)
 							{
 								p.KillBatchProcessor();
 							}
+							else if (p.Status == ProcessorStatus.Processing)
+								p.Status = ProcessorStatus.WaitingToFinish;
 						}
 						break;
 

@@ -57,7 +57,8 @@ namespace DraneLia
 
     /// <summary>
     /// TimeSlider with a play range, in seconds, shown as its selection; Slider keeps LowerValue
-    /// and UpperValue in order and within 0..Maximum.
+    /// and UpperValue in order and within 0..Maximum. Dropping the thumb moves the nearer end of
+    /// the range to it.
     /// </summary>
     public class PlayRangeSlider : TimeSlider
     {
@@ -65,6 +66,16 @@ namespace DraneLia
         {
             Maximum = 0.0;
             IsSelectionRangeEnabled = true;
+            AutoToolTipPlacement = AutoToolTipPlacement.TopLeft;
+        }
+
+        protected override void OnThumbDragCompleted(DragCompletedEventArgs e)
+        {
+            base.OnThumbDragCompleted(e);
+            if (Value - LowerValue < UpperValue - Value)
+                LowerValue = Value;
+            else
+                UpperValue = Value;
         }
 
         public double LowerValue

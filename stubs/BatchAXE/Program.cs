@@ -13,7 +13,7 @@ namespace DraneLia
 {
     static class Program
     {
-        static volatile bool exitRequested;
+        static readonly ManualResetEvent exitRequested = new ManualResetEvent(false);
 
         static int Main(string[] args)
         {
@@ -45,19 +45,19 @@ namespace DraneLia
                 return ProcessFile(cfg, input) ? 0 : 1;
 
             // Folder mode: watch until "exit" arrives on standard input.
-            new Thread(() => { string line; while ((line = Console.ReadLine()) != null && line.Trim() != "exit") { } exitRequested = true; }) { IsBackground = true }.Start();
+            new Thread(() => { string line; while ((line = Console.ReadLine()) != null && line.Trim() != "exit") { } exitRequested.Set(); }) { IsBackground = true }.Start();
             HashSet<string> done = new HashSet<string>();
             string folder = cfg.GetString("watchfolder", "");
             string filter = cfg.GetString("filenamematch", "*.*");
             Regex regex = cfg.GetInt("filenamematchuseregex", 0) != 0 ? new Regex(filter, RegexOptions.IgnoreCase) : null;
             Console.WriteLine("iWatching {0}", folder);
-            while (!exitRequested)
+            while (!exitRequested.WaitOne(0))
             {
                 try
                 {
                     foreach (string file in Directory.GetFiles(folder, regex == null ? filter : "*"))
                     {
-                        if (exitRequested) break;
+                        if (exitRequested.WaitOne(0)) break;
                         if ((regex == null || regex.IsMatch(Path.GetFileName(file))) && done.Add(file))
                             ProcessFile(cfg, file);
                     }
@@ -66,7 +66,7 @@ namespace DraneLia
                 {
                     Console.WriteLine("eCannot read watch folder {0}: {1}", folder, e.Message);
                 }
-                Thread.Sleep(1000);
+                exitRequested.WaitOne(1000);
             }
             return 0;
         }
@@ -80,6 +80,7 @@ namespace DraneLia
                 .Replace("{outext}", encoder == "pcm" ? "wav" : encoder);
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)));
                 using (FileStream from = File.OpenRead(input))
                 using (FileStream to = File.Create(output))
                 {
