@@ -63,9 +63,9 @@ namespace DraneLia
         {
             Process current = Process.GetCurrentProcess();
             Process[] processes = Process.GetProcessesByName(current.ProcessName);
-            // Matches by process name and executable file name, ignoring itself; reading
-            // MainModule can throw for processes it may not inspect.
-            return processes.FirstOrDefault(process => process.Id != current.Id && System.IO.Path.GetFileName(process.MainModule.FileName) == System.IO.Path.GetFileName(current.MainModule.FileName));
+            // Matches by process name and executable file name, ignoring itself; a process whose
+            // MainModule it may not inspect, such as another user's, is not counted.
+            return processes.FirstOrDefault(process => { try { return process.Id != current.Id && System.IO.Path.GetFileName(process.MainModule.FileName) == System.IO.Path.GetFileName(current.MainModule.FileName); } catch { return false; } });
         }
 
         public void Initialize()

@@ -260,11 +260,12 @@ namespace DraneLia
                 
                 case "mp3": 
                 {
-                    string selectedFormat = (string) _mp3opt.SelectedItem;
+                    // With nothing selected, the stored settings, written in the same form, are
+                    // saved unchanged.
+                    string selectedFormat = (string) _mp3opt.SelectedItem ?? lastSelectedFormat;
                     // Relies on the list format "<kbps> kbps, <Hz> Hz, <mono|stereo>". Splitting
                     // on spaces gives the number at index 0, the rate with a trailing comma at
-                    // index 2, and the channel word at index 4. With nothing selected, Split
-                    // throws on null.
+                    // index 2, and the channel word at index 4.
                     string[] splitFormat = selectedFormat.Split(' ');
 
                     int mp3_bitratekbps = GetInt(splitFormat[0]);

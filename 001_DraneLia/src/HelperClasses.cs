@@ -219,17 +219,19 @@ namespace DraneLia
         public void GetGridColumnParameters(string name, GridView grid)
         {
             // Columns are keyed by their position, so reordering or adding columns moves saved
-            // widths onto other columns. Each width falls back to 130.
+            // widths onto other columns. A stored "NaN" gives back an auto-sized column; a missing
+            // or unreadable width falls back to 130.
+            double width;
             for (int i = 0; i < grid.Columns.Count; i++)
-                grid.Columns[i].Width = (double)cfg.GetInt(string.Format("options/grid_{0}/column{1}_width", name, i), 130);
+                grid.Columns[i].Width = double.TryParse(cfg.GetString(string.Format("options/grid_{0}/column{1}_width", name, i), "130"), NumberStyles.Float, CultureInfo.InvariantCulture, out width) ? width : 130;
         }
         // SAVE GRID COLUMN WIDTHS
         public void SetGridColumnParameters(string name, GridView grid)
         {
-            // The width is rounded to a whole number because it is read back with GetInt; an
-            // auto-sized column's "NaN" reads back as 130.
+            // The width is rounded to a whole number and an auto-sized column is written as "NaN",
+            // both in the invariant form that GetGridColumnParameters reads.
             for (int i = 0; i < grid.Columns.Count; i++)
-                cfg.SetOption(string.Format("options/grid_{0}/column{1}_width", name, i), Math.Round(grid.Columns[i].Width).ToString(), "int");
+                cfg.SetOption(string.Format("options/grid_{0}/column{1}_width", name, i), Math.Round(grid.Columns[i].Width).ToString(CultureInfo.InvariantCulture), "int");
         }
 
         // GET FILE AUTOSTART OPTION
@@ -245,11 +247,10 @@ namespace DraneLia
                 return false;
             try
             {
-                // The static changed flag is cleared before the write, so it stays cleared even if
-                // the save throws and false is returned.
-                XmlItem.IsChanged = false;
                 XmlLoader loader = new XmlLoader();
                 loader.Save(cfg, Path.Combine(Path.Combine(Path.Combine(DataFolder, MainFolder), AppFolder), FileName));
+                // The static changed flag is cleared only once the write has succeeded.
+                XmlItem.IsChanged = false;
             }
             catch { return false; }
             return true;
@@ -360,16 +361,16 @@ namespace DraneLia
                     root.SetOption("options/instances/" + i.Configuration.name + "/filenamematch", "*.*", "text");
                     root.SetOption("options/instances/" + i.Configuration.name + "/filenamematchuseregex", "0", "int");
                     loader.Save(root, Path.Combine(Folder, i.ConfigurationFileName));
-                    SaveFiles.Add(i.ConfigurationFileName);
+                    SaveFiles.Add(i.ConfigurationFileName.ToLower());
                 }
 
                 // remove all unused instance files
                 ArrayList DeleteFiles = new ArrayList(Directory.GetFiles(Folder, "*.xml"));
                 foreach (string s in DeleteFiles)
                 {
-                    // The comparison is case-sensitive, so a file name that differs only in case
-                    // from a saved name is deleted.
-                    if (SaveFiles.IndexOf(Path.GetFileName(s)) == -1)
+                    // Compared without regard to case, as Windows names files, so a saved file whose
+                    // name on disk differs only in case is kept.
+                    if (SaveFiles.IndexOf(Path.GetFileName(s).ToLower()) == -1)
                         File.Delete(s);
                 }
             }

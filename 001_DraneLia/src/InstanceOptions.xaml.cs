@@ -124,7 +124,11 @@ namespace DraneLia
 					cfg.SetOption(path, txt.Text, type);
 				}
 				else
+				{
+					if (type == null || type.Length == 0)
+						type = "int";
 					cfg.SetOption(path, (chk.IsChecked == true) ? "1" : "0", type);
+				}
 			}
 		}
 	}
@@ -592,8 +596,9 @@ namespace DraneLia
 			cfg.SetStringOption("encoder", "" + encoder);
 			
 
-			cfg.SetStringOption("wheninputfiledone", ((string)_doneInput.SelectedItem).ToLower());
-			cfg.SetStringOption("whenoutputfiledone", ((string)_doneOutput.SelectedItem).ToLower());
+			// A combo left with no selection by an unrecognised stored value keeps that value.
+			cfg.SetStringOption("wheninputfiledone", ((string)_doneInput.SelectedItem ?? cfg.GetString("wheninputfiledone", "keep")).ToLower());
+			cfg.SetStringOption("whenoutputfiledone", ((string)_doneOutput.SelectedItem ?? cfg.GetString("whenoutputfiledone", "keep")).ToLower());
 
 			// Clears the metadata path so ui.Save below stores it as empty when tags are off.
 			if(_writeid3tags.IsChecked == false)

@@ -279,9 +279,18 @@ namespace DraneLia
                 // Only the single SelectedIndex item is removed. Items follows the current sort,
                 // so the index matches what the user sees.
                 ProcessorFile FileItem = lstProcessorsFiles.Items[lstProcessorsFiles.SelectedIndex] as ProcessorFile;
-                if (FileItem != null)
+                // While a batch runs, the file being processed stays until its run ends, removing
+                // an earlier file moves the running file's index back, and removing a pending one
+                // lowers the batch total.
+                int FileIndex = ProcessorFilesList.IndexOf(FileItem);
+                if (FileItem != null && !(m_isProcessing && FileIndex == ProcessorFilesListIndex))
                 {
                     ProcessorFilesList.Remove(FileItem);
+                    if (m_isProcessing && FileIndex < ProcessorFilesListIndex)
+                        ProcessorFilesListIndex--;
+                    else if (m_isProcessing && FileItem.ProcessorInstance != null && FileItem.Status != ProcessorFileStatus.Done)
+                        ProcessorFilesTotal--;
+                    UpdateProcessorsFilesCount();
                 }
             }
         }
@@ -675,10 +684,16 @@ namespace DraneLia
         private void StartProcessing(Boolean AutoStarted)
         {
             // Pending preset edits are saved before any run, since each run is handed a
-            // configuration file path under InstancesFileFolder.
+            // configuration file path under InstancesFileFolder. If they cannot be saved, nothing
+            // runs and the edits stay pending.
             if (InstanceConfigurationsChanged)
             {
-                AppSettings.SaveInstances(ProcessorsList);
+                if (!AppSettings.SaveInstances(ProcessorsList))
+                {
+                    Log.Error("Cannot save preset settings to {0}", AppSettings.InstancesFileFolder());
+                    TotalProgressTitle.Text = "Error! See log for details";
+                    return;
+                }
                 InstanceConfigurationsChanged = false;
             }
             // ProcessorFilesCount(false) counts every file not yet Done, with or without a preset.
@@ -709,7 +724,7 @@ namespace DraneLia
                 {
                     if (MessageBox.Show(
                         string.Format("There {0} {1} file{2} with no preset{2} assigned. Continue?",
-                        UnassignedFiles % 10 == 1 ? "is" : "are", UnassignedFiles, UnassignedFiles % 10 == 1 ? "" : "s"),
+                        UnassignedFiles == 1 ? "is" : "are", UnassignedFiles, UnassignedFiles == 1 ? "" : "s"),
                         "No presets assigned",
                         MessageBoxButton.YesNo) == MessageBoxResult.No)
                     {
@@ -729,8 +744,8 @@ namespace DraneLia
             ProcessorFilesTotal = AssignedFiles - UnassignedFiles;
 
             // setup UI for processing
-            TotalProgressTitle.Text = string.Format("Processing {0} file{1}..", ProcessorFilesTotal, ProcessorFilesTotal % 10 == 1 ? "" : "s");
-            TotalProgress.Tag = string.Format("0 of {0} file{1} (0%)", ProcessorFilesTotal, ProcessorFilesTotal % 10 == 1 ? "" : "s");
+            TotalProgressTitle.Text = string.Format("Processing {0} file{1}..", ProcessorFilesTotal, ProcessorFilesTotal == 1 ? "" : "s");
+            TotalProgress.Tag = string.Format("0 of {0} file{1} (0%)", ProcessorFilesTotal, ProcessorFilesTotal == 1 ? "" : "s");
             TotalProgress.Value = 0D;
 
             // The field is set directly, so IsProcessing raises no PropertyChanged here. The same
@@ -771,6 +786,8 @@ namespace DraneLia
                 Log.Error("Cannot start batch application ({0}): {1}", BatchProcessExecutableFilePath, e.Message);
                 TotalProgressTitle.Text = "Error! See log for details";
                 StopProcessing();
+                // No run was started, so the file is not marked Processing.
+                return;
             }
             ProcessorFilesList[ProcessorFilesListIndex].Status = ProcessorFileStatus.Processing;
         }
@@ -858,7 +875,7 @@ namespace DraneLia
             // files, the first exit shows "1 of 4 files (25.0%)".
             double TotalProgressValue = ((double)(ProcessorFilesCompleted + 1)) * 100.0 / ProcessorFilesTotal;
             TotalProgress.Tag = string.Format("{0} of {1} file{2} ({3:0.0}%)", ProcessorFilesCompleted + 1, ProcessorFilesTotal, 
-                ProcessorFilesTotal % 10 == 1 ? "" : "s",
+                ProcessorFilesTotal == 1 ? "" : "s",
                 TotalProgressValue);
             TotalProgress.Value = TotalProgressValue;
 

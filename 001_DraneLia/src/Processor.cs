@@ -37,7 +37,7 @@ namespace DraneLia
             get
             {
                 string name = m_configuration.name;
-                foreach (char chr in Path.GetInvalidPathChars())
+                foreach (char chr in Path.GetInvalidFileNameChars())
                     name = name.Replace(chr + "", "");
                 // Truncation runs after stripping, so the 32-character cap applies to the cleaned
                 // name; a 40-character name becomes its first 32 characters plus ".xml".
@@ -49,7 +49,7 @@ namespace DraneLia
         }
 
         public string Title { get { return m_configuration.name; }}
-        public string FilesTitle { get { return string.Format("{0} file{1}", m_filesCount, m_filesCount % 10 == 1 ? "" : "s"); }}
+        public string FilesTitle { get { return string.Format("{0} file{1}", m_filesCount, m_filesCount == 1 ? "" : "s"); }}
 
         public int FilesCount
         {

@@ -160,10 +160,11 @@ namespace DraneLia
         {
             if (m_path != null)
             {
-                // Mixes the path, whether the entry is unfinished, and the handler, the same
-                // fields Equals compares; a null path hashes to 0.
-                if (m_processorInstance != null) return m_path.GetHashCode() ^ (m_status != ProcessorFileStatus.Done).GetHashCode() ^ m_processorInstance.GetHashCode();
-                else return m_path.GetHashCode() ^ (m_status != ProcessorFileStatus.Done).GetHashCode();
+                // Mixes the path and the handler, but not the status, so the hash stays the same
+                // when an entry is finished and entries that Equals matches share it; a null path
+                // hashes to 0.
+                if (m_processorInstance != null) return m_path.GetHashCode() ^ m_processorInstance.GetHashCode();
+                else return m_path.GetHashCode();
             }
             return 0;
         }

@@ -68,20 +68,24 @@ namespace DraneLia
         public Process ExistingProcess()
         {
             Process current = Process.GetCurrentProcess();
-            // Processes are matched on name first, then on the executable's file name; reading
-            // MainModule of a process this one cannot inspect throws.
+            // Processes are matched on name first, then on the executable's file name; a process
+            // whose MainModule this one cannot inspect, such as another user's, is skipped.
             Process[] processes = Process.GetProcessesByName(current.ProcessName);
 
             foreach (Process process in processes)
             {
-                if (
-                        (process.Id != current.Id) &&                       // Different ID
-                        Path.GetFileName(process.MainModule.FileName) == 
-                            Path.GetFileName(current.MainModule.FileName)   // Same file name
-                )
+                try
                 {
-                    return process;
+                    if (
+                            (process.Id != current.Id) &&                       // Different ID
+                            Path.GetFileName(process.MainModule.FileName) == 
+                                Path.GetFileName(current.MainModule.FileName)   // Same file name
+                    )
+                    {
+                        return process;
+                    }
                 }
+                catch { }
             }
 
             return null;

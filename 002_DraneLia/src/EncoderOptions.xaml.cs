@@ -257,8 +257,9 @@ namespace DraneLia
                 case "mp3":
                     // Relies on the entry shape "128 kbps, 44100 Hz, stereo": words[0] is the
                     // bitrate, words[2] the sample rate with its trailing comma dropped by GetInt,
-                    // words[4] the channel mode.
-                    string str = (string)this._mp3opt.SelectedItem;
+                    // words[4] the channel mode. With nothing selected, the saved settings, built in
+                    // the same shape, are kept.
+                    string str = (string)this._mp3opt.SelectedItem ?? this.lastSelectedFormat;
                     string[] words = str.Split(' ');
 
                     int bitrate = this.GetInt(words[0]);

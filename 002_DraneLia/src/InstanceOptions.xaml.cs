@@ -369,8 +369,9 @@ namespace DraneLia {
                 return;
             }
             cfg.SetStringOption("encoder", encoder);
-            cfg.SetStringOption("wheninputfiledone", ((string)_doneInput.SelectedItem).ToLower());
-            cfg.SetStringOption("whenoutputfiledone", ((string)_doneOutput.SelectedItem).ToLower());
+            // A combo left with no selection by an unrecognised stored value keeps that value.
+            cfg.SetStringOption("wheninputfiledone", ((string)_doneInput.SelectedItem ?? cfg.GetString("wheninputfiledone", "keep")).ToLower());
+            cfg.SetStringOption("whenoutputfiledone", ((string)_doneOutput.SelectedItem ?? cfg.GetString("whenoutputfiledone", "keep")).ToLower());
             if (_writeid3tags.IsChecked == false) {
                 _metadataFile.Text = "";
             }

@@ -135,6 +135,8 @@ namespace DraneLia
 			}
 			catch (Exception)
 			{
+				// The writer is closed so the file is not left open; closing can fail the same way.
+				try { if (LogWriter != null) LogWriter.Close(); } catch (Exception) { }
 				LogWriter = null;
 				Error("Cannot open log file for writing");
 			}

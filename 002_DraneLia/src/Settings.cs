@@ -99,11 +99,10 @@ namespace DraneLia
                 
             try
             {
-                // Cleared before writing so the tree counts as unchanged once saved; if the save
-                // then throws, the flag stays cleared even though nothing was written.
-                XmlItem.IsChanged = false;
                 XmlLoader loader = new XmlLoader();
                 loader.Save(this.cfg, Path.Combine(Path.Combine(Path.Combine(DataFolder, MainFolder), AppFolder), FileName));
+                // Cleared once written, so the tree counts as unchanged only when it was saved.
+                XmlItem.IsChanged = false;
             }
             catch
             {
@@ -178,7 +177,7 @@ namespace DraneLia
 
                 // One file per day, e.g. prefix "fileprocessor_" and extension "log" give
                 // "fileprocessor_20240131.log"; the day is fixed when this runs.
-                string logfile = String.Format(Path.Combine(logFolder, String.Format("{0}{1:yyyyMMdd}.{2}", logPrefix, DateTime.Now, logExt)));
+                string logfile = Path.Combine(logFolder, String.Format("{0}{1:yyyyMMdd}.{2}", logPrefix, DateTime.Now, logExt));
                 Log.Info("Using log file '{0}'", logfile);
                 Log.Instance.SetFile(logfile);
             }
@@ -224,14 +223,15 @@ namespace DraneLia
 
                     loader.Save(item, Path.Combine(folderPath, proc.ConfigurationFileName));
 
-                    instancesFiles.Add(proc.ConfigurationFileName);
+                    instancesFiles.Add(proc.ConfigurationFileName.ToLower());
                 }
                 /* Now delete the files not containing a valid instance reference */
                 ArrayList allFiles = new ArrayList(Directory.GetFiles(folderPath, "*.xml"));
 
                 foreach (string filePath in allFiles)
                 {
-                    if (instancesFiles.IndexOf(Path.GetFileName(filePath)) == -1)
+                    // Compared without regard to case, as Windows names files.
+                    if (instancesFiles.IndexOf(Path.GetFileName(filePath).ToLower()) == -1)
                     {
                         File.Delete(filePath);
                     }

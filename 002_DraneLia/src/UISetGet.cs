@@ -123,7 +123,12 @@ namespace DraneLia
                     cfg.SetOption(path, txt.Text, type);
                 }
                 else
+                {
+                    if (type == null || type.Length == 0)
+                        type = "int";
+
                     cfg.SetOption(path, (chk.IsChecked.HasValue && chk.IsChecked.Value ? "1" : "0"), type);
+                }
             }
         }
 

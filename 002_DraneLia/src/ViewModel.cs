@@ -200,10 +200,10 @@ namespace DraneLia
         public string ConfigurationFileName
         {
 	        get {
-    		    // Invalid path characters are removed, then the name is cut to 32 characters. A
-    		    // 40-character name keeps its first 32 and gets ".xml".
+    		    // Invalid file name characters are removed, then the name is cut to 32 characters.
+    		    // A 40-character name keeps its first 32 and gets ".xml".
     		    string fname = m_configuration.name;
-			    foreach (char invalidChar in System.IO.Path.GetInvalidPathChars())
+			    foreach (char invalidChar in System.IO.Path.GetInvalidFileNameChars())
 				    fname = fname.Replace("" + invalidChar, "");
 			    if (fname.Length > 32)
 				    fname = fname.Substring(0, 32);

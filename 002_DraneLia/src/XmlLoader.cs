@@ -163,8 +163,8 @@ namespace DraneLia
                 }
             }
 
-            // The name in this trailing comment is not escaped.
-            tw.WriteLine(ind + "</path> <!-- " + item.name + " -->");
+            // Hyphens in the name are spaced out, since a comment may not hold "--".
+            tw.WriteLine(ind + "</path> <!-- " + item.name.Replace("-", "- ") + " -->");
         }
 
 

@@ -143,11 +143,11 @@ namespace DraneLia
             if (!HasValidPath)
                 return;
 
-            // IsChanged is set through the type name, so this clears a flag shared by all items,
-            // before the file is written.
-            XmlItem.IsChanged = false;
             XmlLoader xml = new XmlLoader();
             xml.Save(cfg, System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.Combine(DataFolder, MainFolder), AppFolder), FileName));
+            // IsChanged is set through the type name, so this clears a flag shared by all items,
+            // once the file is written.
+            XmlItem.IsChanged = false;
 
             
         }

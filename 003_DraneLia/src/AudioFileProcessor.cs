@@ -196,7 +196,9 @@ namespace DraneLia
             Boolean bProcessStarted = DllProcessStart(FilePath, StartPosition, EndPosition, true, CalraraPreset, SoundDevice);
             if (bProcessStarted)
             {
-                // start our timer
+                // start our timer, stopping one left by a start without a stop
+                if (dt != null)
+                    dt.Stop();
                 dt = new DispatcherTimer();
                 // 33 ms gives about 30 meter updates per second.
                 dt.Interval = new TimeSpan(0, 0, 0, 0, 33);

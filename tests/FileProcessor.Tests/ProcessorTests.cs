@@ -43,6 +43,11 @@ namespace DraneLia.Tests
             Assert.Equal(-1, files.IndexOf(new ProcessorFile("/in/a.wav", processor)));
             Assert.True(files.Remove(second));
             Assert.Same(first, Assert.Single(files));
+
+            ProcessorFile running = new ProcessorFile("/in/b.wav", processor);
+            HashSet<ProcessorFile> lookup = new HashSet<ProcessorFile> { running };
+            running.Status = ProcessorFileStatus.Done;
+            Assert.True(lookup.Contains(running));
         }
 
         [Fact]
