@@ -223,7 +223,7 @@ namespace DraneLia
             // or unreadable width falls back to 130.
             double width;
             for (int i = 0; i < grid.Columns.Count; i++)
-                grid.Columns[i].Width = double.TryParse(cfg.GetString(string.Format("options/grid_{0}/column{1}_width", name, i), "130"), NumberStyles.Float, CultureInfo.InvariantCulture, out width) ? width : 130;
+                grid.Columns[i].Width = double.TryParse(cfg.GetString(string.Format("options/grid_{0}/column{1}_width", name, i)), NumberStyles.Float, CultureInfo.InvariantCulture, out width) ? width : 130;
         }
         // SAVE GRID COLUMN WIDTHS
         public void SetGridColumnParameters(string name, GridView grid)
