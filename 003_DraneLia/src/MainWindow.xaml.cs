@@ -151,9 +151,7 @@ namespace DraneLia
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // These four numbers equal MeterSection.ioMeterHeight, ioMeterdB, otherMeterHeight and
-            // otherMeterdB.
-            audioProcessor.SetPresetLevelSize(105, 39, 88, 27);
+            audioProcessor.SetPresetLevelSize(MeterSection.ioMeterHeight, MeterSection.ioMeterdB, MeterSection.otherMeterHeight, MeterSection.otherMeterdB);
             // Subscribing only after the window has loaded means cbOnMeterData finds meters and
             // fileProgress already built.
             audioProcessor.OnPresetMeterData += new OnPresetMeterDataCallback(cbOnMeterData);
@@ -1540,7 +1538,7 @@ namespace DraneLia
 
             public OnOffSwitch(int x, int y, bool bOn, uint nIndex)
             {
-                led1 = new LED(49,(int) 15,bOn);
+                led1 = new LED(ledX, ledY, bOn);
                 SetValue(Canvas.LeftProperty, (double)x);
                 SetValue(Canvas.TopProperty, (double)y);
                 this.bOn = bOn;
@@ -2348,18 +2346,17 @@ namespace DraneLia
                 inR.SetLevel(pm.inR);
                 outL.SetLevel(pm.outL);
                 outR.SetLevel(pm.outR);
-                // 88 equals otherMeterHeight. Each AGC bar is given the distance from the top, so
-                // a reading of 20 is set as 68.
-                wbAgc.SetLevel((uint)(88 - pm.wbMeter));
+                // Each AGC bar is given the distance from the top, so a reading of 20 is set as 68.
+                wbAgc.SetLevel((uint)(otherMeterHeight - pm.wbMeter));
                 wbLed.Visibility = (pm.wbControl) ? Visibility.Visible : Visibility.Collapsed;
-                loAgc.SetLevel((uint)(88 - pm.loMeter));
+                loAgc.SetLevel((uint)(otherMeterHeight - pm.loMeter));
                 loLed.Visibility = (pm.loControl) ? Visibility.Visible : Visibility.Collapsed;
-                midAgc.SetLevel((uint)(88 - pm.midMeter));
+                midAgc.SetLevel((uint)(otherMeterHeight - pm.midMeter));
                 midLed.Visibility = (pm.midControl) ? Visibility.Visible : Visibility.Collapsed;
-                hiAgc.SetLevel((uint)(88 - pm.hiMeter));
+                hiAgc.SetLevel((uint)(otherMeterHeight - pm.hiMeter));
                 hiLed.Visibility = (pm.hiControl) ? Visibility.Visible : Visibility.Collapsed;
-                finL.SetLevel((uint)(88 -pm.finL));
-                finR.SetLevel((uint)(88 -pm.finR));
+                finL.SetLevel((uint)(otherMeterHeight - pm.finL));
+                finR.SetLevel((uint)(otherMeterHeight - pm.finR));
             }
         }
 
