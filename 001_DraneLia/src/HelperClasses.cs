@@ -350,7 +350,7 @@ namespace DraneLia
                 {
                     // Each instance file is a full root tree holding one instance plus copies of
                     // the global and files sections, so every file can be loaded on its own.
-                    XmlItem cfi = new XmlItem(true) { name = "root" }, root = cfi;
+                    XmlItem root = new XmlItem(true) { name = "root" };
                     root.SetItem("options/instances/" + i.Configuration.name, i.Configuration);
                     root.SetItem("options/global", Configuration.GetItem("options/global"));
                     root.SetItem("options/files", Configuration.GetItem("options/files"));

@@ -429,8 +429,7 @@ namespace DraneLia
                                         // copies gives "News (1)".
                                         string CopyTitle = Instance.Title;
                                         Regex reg = new Regex(@"^(.*) \([0-9]+\)$", RegexOptions.IgnoreCase);
-                                        Match m;
-                                        m = reg.Match(CopyTitle);
+                                        Match m = reg.Match(CopyTitle);
                                         if (m.Success)
                                         {
                                             CopyTitle = m.Groups[1].Value ?? "";
@@ -597,8 +596,7 @@ namespace DraneLia
                             MessageBox.Show("Cannot modify options while processing is active. Wait for progress to finish or press Stop button to modify options.");
                             break;
                         }
-                        XmlItem TempConfiguration;
-                        TempConfiguration = AppSettings.Configuration.Clone();
+                        XmlItem TempConfiguration = AppSettings.Configuration.Clone();
                         ApplicationOptions AOptions = new ApplicationOptions(TempConfiguration);
                         if (AOptions.ShowDialog() == true)
                         {
@@ -837,8 +835,7 @@ namespace DraneLia
                         break;
                     case '%':
                         Regex reg = new Regex(@"^%([0-9]+)\|([0-9]+)$", RegexOptions.IgnoreCase);
-                        Match m;
-                        m = reg.Match(line);
+                        Match m = reg.Match(line);
                         if (m.Success)
                         {
                             int Count, Total;

@@ -211,8 +211,7 @@ namespace DraneLia
 
                 foreach (Processor proc in Instances)
                 {
-                    XmlItem ritem = new XmlItem(true) { name = "root" };
-                    XmlItem item = ritem;
+                    XmlItem item = new XmlItem(true) { name = "root" };
 
                     item.SetItem("options/instances/" + proc.Configuration.name, proc.Configuration);
                     item.SetItem("options/global", this.Configuration.GetItem("options/global"));

@@ -245,9 +245,7 @@ namespace DraneLia
             op.type = typ;
             op.value = val;
 
-            XmlItem item = op;
-
-            SetItem(path, item);
+            SetItem(path, op);
         }
 
         public void SetStringOption(string path, string val)

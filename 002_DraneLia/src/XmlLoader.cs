@@ -43,11 +43,9 @@ namespace DraneLia
         /// </summary>
         private XmlItem LoadPath(string nodeName)
         {
-            XmlItem pathh = new XmlItem(true);
-            pathh.type = "path";
-            pathh.name = nodeName;
-
-            XmlItem me = pathh;
+            XmlItem me = new XmlItem(true);
+            me.type = "path";
+            me.name = nodeName;
 
             while (reader.Read())
             {

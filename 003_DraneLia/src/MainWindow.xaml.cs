@@ -1094,14 +1094,13 @@ namespace DraneLia
                 trackX2 = (int) indicX - edgeX - indicPadding;
 
                 // create the box surround the X-label
-                Rectangle rl = new Rectangle();
-                rl.Width = w + 16;
-                rl.Height = 24;
-                rl.RadiusX = bkgRadius;
-                rl.RadiusY = bkgRadius;
-                rl.Fill = new SolidColorBrush(Colors.Black);
-                rl.Stroke = new SolidColorBrush(Colors.Black);
-                Rectangle lcdBkg = rl;
+                Rectangle lcdBkg = new Rectangle();
+                lcdBkg.Width = w + 16;
+                lcdBkg.Height = 24;
+                lcdBkg.RadiusX = bkgRadius;
+                lcdBkg.RadiusY = bkgRadius;
+                lcdBkg.Fill = new SolidColorBrush(Colors.Black);
+                lcdBkg.Stroke = new SolidColorBrush(Colors.Black);
                 // trackX2 + edgeX equals indicX - indicPadding, and the box is w + 16 wide, so the
                 // black box reaches 8 pixels past the text on each side.
                 lcdBkg.SetValue(Canvas.LeftProperty, (double)trackX2 + edgeX);
@@ -1382,14 +1381,13 @@ namespace DraneLia
                 indic.Width = width;
 
                 // create the box surround the X-label
-                Rectangle rl = new Rectangle();
-                rl.Width = width + 16;
-                rl.Height = 24;
-                rl.RadiusX = radius;
-                rl.RadiusY = radius;
-                rl.Fill = new SolidColorBrush(Colors.Black);
-                rl.Stroke = new SolidColorBrush(Colors.Black);
-                Rectangle lcdBkg = rl;
+                Rectangle lcdBkg = new Rectangle();
+                lcdBkg.Width = width + 16;
+                lcdBkg.Height = 24;
+                lcdBkg.RadiusX = radius;
+                lcdBkg.RadiusY = radius;
+                lcdBkg.Fill = new SolidColorBrush(Colors.Black);
+                lcdBkg.Stroke = new SolidColorBrush(Colors.Black);
                 lcdBkg.SetValue(Canvas.LeftProperty, (double)edgeX);
                 lcdBkg.SetValue(Canvas.TopProperty, 3.0);
 
@@ -1547,14 +1545,13 @@ namespace DraneLia
                 Height = height;
                 Background = new SolidColorBrush(Colors.Transparent);
 
-                Rectangle rect = new Rectangle();
-                rect.Width = width;
-                rect.Height = height;
-                rect.RadiusX = radius;
-                rect.RadiusY = radius;
-                rect.Fill = new SolidColorBrush(Colors.Gray);
-                rect.Stroke = new SolidColorBrush(Colors.Black);
-                Rectangle bkg = rect;
+                Rectangle bkg = new Rectangle();
+                bkg.Width = width;
+                bkg.Height = height;
+                bkg.RadiusX = radius;
+                bkg.RadiusY = radius;
+                bkg.Fill = new SolidColorBrush(Colors.Gray);
+                bkg.Stroke = new SolidColorBrush(Colors.Black);
 
                 Image img = new Image();
                 img.Source = Loaders.LoadImageSource("on_off_switch_cutout.png");
@@ -1585,14 +1582,13 @@ namespace DraneLia
                 // A transparent rectangle covering the whole switch, added last so it lies on top
                 // and takes the click anywhere on the switch. A Transparent brush, unlike none,
                 // keeps it hit-testable.
-                Rectangle r1 = new Rectangle();
-                r1.Width = width;
-                r1.Height = height;
-                r1.RadiusX = radius;
-                r1.RadiusY = radius;
-                r1.Fill = new SolidColorBrush(Colors.Transparent);
-                r1.Stroke = new SolidColorBrush(Colors.Transparent);
-                Rectangle btn = r1;
+                Rectangle btn = new Rectangle();
+                btn.Width = width;
+                btn.Height = height;
+                btn.RadiusX = radius;
+                btn.RadiusY = radius;
+                btn.Fill = new SolidColorBrush(Colors.Transparent);
+                btn.Stroke = new SolidColorBrush(Colors.Transparent);
                 btn.MouseLeftButtonDown += new MouseButtonEventHandler(knob_MouseLeftButtonDown);
 
                 Children.Add(bkg);
@@ -1663,9 +1659,8 @@ namespace DraneLia
                 knob.SetValue(Canvas.LeftProperty, (double)0);
                 knob.SetValue(Canvas.TopProperty, (double)0);
 
-                Image img = new Image();
-                img.Source = Loaders.LoadImageSource("drive_lines.png");
-                Image lines = img;
+                Image lines = new Image();
+                lines.Source = Loaders.LoadImageSource("drive_lines.png");
                 lines.SetValue(Canvas.LeftProperty, (double)(0));
                 lines.SetValue(Canvas.TopProperty, (double)(0));
                 // Both the knob and the lines image take clicks, so clicking either steps the
@@ -1678,41 +1673,37 @@ namespace DraneLia
                 led[2] = new LED(ledX, led3Y, false);
                 led[nValue].SetState(true);
                 
-                TextBlock label = new TextBlock();
-                label.Text = "Slow";
-                label.FontFamily = new FontFamily("Trebuchet MS");
-                label.FontSize = textSize;
-                label.Foreground = new SolidColorBrush(Colors.White);
-                TextBlock slow = label;
+                TextBlock slow = new TextBlock();
+                slow.Text = "Slow";
+                slow.FontFamily = new FontFamily("Trebuchet MS");
+                slow.FontSize = textSize;
+                slow.Foreground = new SolidColorBrush(Colors.White);
                 slow.SetValue(Canvas.LeftProperty, (double)textX);
                 slow.SetValue(Canvas.TopProperty, (double)text1Y);
 
-                label = new TextBlock();
-                label.Text = "Medium";
-                label.FontFamily = new FontFamily("Trebuchet MS");
-                label.FontSize = textSize;
-                label.Foreground = new SolidColorBrush(Colors.White);
-                TextBlock med = label;
+                TextBlock med = new TextBlock();
+                med.Text = "Medium";
+                med.FontFamily = new FontFamily("Trebuchet MS");
+                med.FontSize = textSize;
+                med.Foreground = new SolidColorBrush(Colors.White);
                 med.SetValue(Canvas.LeftProperty, (double)textX);
                 med.SetValue(Canvas.TopProperty, (double)text2Y);
 
-                label = new TextBlock();
-                label.Text = "Fast";
-                label.FontFamily = new FontFamily("Trebuchet MS");
-                label.FontSize = textSize;
-                label.Foreground = new SolidColorBrush(Colors.White);
-                TextBlock fast = label;
+                TextBlock fast = new TextBlock();
+                fast.Text = "Fast";
+                fast.FontFamily = new FontFamily("Trebuchet MS");
+                fast.FontSize = textSize;
+                fast.Foreground = new SolidColorBrush(Colors.White);
                 fast.SetValue(Canvas.LeftProperty, (double)textX);
                 fast.SetValue(Canvas.TopProperty, (double)text3Y);
 
-                Rectangle rect = new Rectangle();
-                rect.Width = width;
-                rect.Height = height;
-                rect.RadiusX = radius;
-                rect.RadiusY = radius;
-                rect.Fill = new SolidColorBrush(Colors.Gray);
-                rect.Stroke = new SolidColorBrush(Colors.Black);
-                Rectangle bkg = rect;
+                Rectangle bkg = new Rectangle();
+                bkg.Width = width;
+                bkg.Height = height;
+                bkg.RadiusX = radius;
+                bkg.RadiusY = radius;
+                bkg.Fill = new SolidColorBrush(Colors.Gray);
+                bkg.Stroke = new SolidColorBrush(Colors.Black);
                 bkg.SetValue(Canvas.LeftProperty, 0.0);
                 bkg.SetValue(Canvas.TopProperty, 0.0);
  
