@@ -97,8 +97,8 @@ namespace DraneLia
             // example as a delay that starts after the animation ends. Without a parameter it
             // returns a Duration.
             if (parameter != null)
-                return new TimeSpan(0, 0, 0, 0, (int)((double)i * 0.8) + 100);
-            return new Duration(new TimeSpan(0, 0, 0, 0, (int)((double)i * 0.8)));
+                return new TimeSpan(0, 0, 0, 0, (int)(i * 0.8) + 100);
+            return new Duration(new TimeSpan(0, 0, 0, 0, (int)(i * 0.8)));
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

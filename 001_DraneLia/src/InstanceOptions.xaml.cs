@@ -581,7 +581,7 @@ namespace DraneLia
                 _calraraPresets.Focus();
                 return;
             }
-			cfg.SetStringOption("omniapreset", "" + calraraPreset);
+			cfg.SetStringOption("omniapreset", calraraPreset);
 
 
 			string encoder = (string)_encoder.SelectedItem;
@@ -593,7 +593,7 @@ namespace DraneLia
 			}
 			// Saves the combo text ("PCM", "MP3", "AAC"); the load code lowercases it before
 			// comparing.
-			cfg.SetStringOption("encoder", "" + encoder);
+			cfg.SetStringOption("encoder", encoder);
 			
 
 			// A combo left with no selection by an unrecognised stored value keeps that value.

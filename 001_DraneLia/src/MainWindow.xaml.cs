@@ -159,9 +159,9 @@ namespace DraneLia
             IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             // This clears both the minimize and maximize box bits: 0xFFFFFFFF - 0x20000 - 0x10000
             // = 0xFFFCFFFF. Windows shows the title-bar help button only on windows without these
-            // boxes. The Parse/ToString round trip returns the same value.
-            SetWindowLong(hwnd, GWL_STYLE, (uint)UInt32.Parse(Convert.ToString(GetWindowLong(hwnd, GWL_STYLE), 10)) & (0xffffffff - WS_MAXIMIZEBOX - WS_MINIMIZEBOX));
-            uint exstyle = (uint)UInt32.Parse(Convert.ToString(GetWindowLong(hwnd, GWL_EXSTYLE), 10));
+            // boxes.
+            SetWindowLong(hwnd, GWL_STYLE, GetWindowLong(hwnd, GWL_STYLE) & (0xffffffff - WS_MAXIMIZEBOX - WS_MINIMIZEBOX));
+            uint exstyle = GetWindowLong(hwnd, GWL_EXSTYLE);
             // Adds the extended style that puts the "?" help button in the title bar.
             SetWindowLong(hwnd, GWL_EXSTYLE, exstyle | WS_EX_CONTEXTHELP);
             // Style changes take effect only after SWP_FRAMECHANGED makes Windows recalculate the
@@ -870,7 +870,7 @@ namespace DraneLia
             // ProcessorFilesCompleted still counts only the files finished before this one,
             // because it advances in ProcessorFilesNextIndex. That is why 1 is added. With 4
             // files, the first exit shows "1 of 4 files (25.0%)".
-            double TotalProgressValue = ((double)(ProcessorFilesCompleted + 1)) * 100.0 / ProcessorFilesTotal;
+            double TotalProgressValue = (ProcessorFilesCompleted + 1) * 100.0 / ProcessorFilesTotal;
             TotalProgress.Tag = string.Format("{0} of {1} file{2} ({3:0.0}%)", ProcessorFilesCompleted + 1, ProcessorFilesTotal, 
                 ProcessorFilesTotal == 1 ? "" : "s",
                 TotalProgressValue);

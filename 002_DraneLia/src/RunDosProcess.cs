@@ -83,11 +83,11 @@ namespace DraneLia
                 Dispatcher disp = win.Dispatcher;
                 // e.Data is null when the output stream closes, so OnLine receives one final null
                 // line.
-                disp.BeginInvoke(OnLine, id, (string)e.Data);
+                disp.BeginInvoke(OnLine, id, e.Data);
             }
             else
             {
-                OnLine(id, (string)e.Data);
+                OnLine(id, e.Data);
             }
         }
 

@@ -112,7 +112,7 @@ namespace DraneLia
 
             // Canvas Top grows downward, so the position is inverted: a peak of 102 puts the
             // marker at Top 0, and a peak of 0 puts it at Top 102.
-            pill.SetValue(TopProperty, (double)(MaxLevel - pillpos));
+            pill.SetValue(TopProperty, MaxLevel - pillpos);
         }
 
 
@@ -197,7 +197,7 @@ namespace DraneLia
             double pillpos = pillDecay.GetLevel(level);
             // Not inverted: the marker moves down as the level rises, the same direction as the
             // unrotated bar.
-            pill.SetValue(TopProperty, (double)pillpos);
+            pill.SetValue(TopProperty, pillpos);
         }
 
     }

@@ -916,8 +916,8 @@ namespace DraneLia
                 Width = 44;
                 Height = 28;
                 Background = new SolidColorBrush(Colors.Transparent);
-                SetValue(Canvas.LeftProperty, (double)x);
-                SetValue(Canvas.TopProperty, (double)y);
+                SetValue(Canvas.LeftProperty, x);
+                SetValue(Canvas.TopProperty, y);
                 m_ev = ev;
                 m_ctx = ctx;
                 img = new Image();
@@ -1125,7 +1125,7 @@ namespace DraneLia
                 track.SetValue(Canvas.LeftProperty, (double)trackX1);
                 // (int)(15 - 1.5) + 0.5 = 13.5, which centres the 3-pixel track in the 30-pixel
                 // control.
-                double trackTop = (double) (int)(ctrlHeight / 2.0 - trackHeight / 2.0) + 0.5;
+                double trackTop = (int)(ctrlHeight / 2.0 - trackHeight / 2.0) + 0.5;
                 track.SetValue(Canvas.TopProperty, trackTop);
 
                 // Value per pixel along the track; the first and last track pixels map to dMinVal
