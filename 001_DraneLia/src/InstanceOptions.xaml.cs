@@ -410,8 +410,8 @@ namespace DraneLia
         private void LoadCalraraProcessingPresets(ComboBox presets, string currentPreset)
         {
             String pfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            DirectoryInfo processingfoder = new DirectoryInfo(pfolder + "\\Brabevex Systems\\DraneLia\\Presets");
-			FileInfo[] files = processingfoder.GetFiles("*.omn");
+            DirectoryInfo processingFolder = new DirectoryInfo(pfolder + "\\Brabevex Systems\\DraneLia\\Presets");
+			FileInfo[] files = processingFolder.GetFiles("*.omn");
 
 			presets.Items.Add("<none>"); presets.SelectedIndex = 0;
 			if (currentPreset == null)

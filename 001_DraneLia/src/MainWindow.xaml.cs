@@ -246,7 +246,7 @@ namespace DraneLia
             return true;
         }
 
-        private void procesorsList_Drop(object sender, DragEventArgs e)
+        private void processorsList_Drop(object sender, DragEventArgs e)
         {
             // Only an exact ListBoxItem holding an exact Processor is accepted as a drop target.
             if (e.Data.GetDataPresent(DataFormats.FileDrop, false) &&
@@ -295,7 +295,7 @@ namespace DraneLia
             }
         }
 
-        private void procesorsListInstanceSelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void processorsListInstanceSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateProcessorsFilesCount();
         }

@@ -97,13 +97,13 @@ namespace DraneLia
                         int aacChannels     = m_configuration.GetInt("aac_channels", 2);
 
                         string aacFormat    = AacBitrateOptions.GetFormatByIndex((uint)aacObjectType);
-                        string aacTransport2 = AacBitrateOptions.GetTransportByIndex((uint)aacTransport);
+                        string aacTransportName = AacBitrateOptions.GetTransportByIndex((uint)aacTransport);
 
                         return string.Format("{0}: {1} kbps, {2}, {3}",
                             aacFormat,
                             aacBitrate,
                             aacChannels == 1 ? "mono" : "stereo",
-                            aacTransport2);
+                            aacTransportName);
                     case "pcm":
                         // This summary is fixed text and reads nothing from the configuration.
                         return "PCM: 44100 Hz, 16-bit, stereo";

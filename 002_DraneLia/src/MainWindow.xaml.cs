@@ -166,10 +166,10 @@ namespace DraneLia
 				{
 					case "CreateNew":
 						XmlItem NewConfiguration = new XmlItem(true);
-						InstanceOptions numw = new InstanceOptions(NewConfiguration, ProcessorsList, null);
-						if (numw.ShowDialog() ?? false)
+						InstanceOptions instanceOptions = new InstanceOptions(NewConfiguration, ProcessorsList, null);
+						if (instanceOptions.ShowDialog() ?? false)
 						{
-							NewConfiguration.name = numw.instancename;
+							NewConfiguration.name = instanceOptions.instancename;
 							ProcessorsList.Add(new Processor(NewConfiguration, AppSettings.InstancesFileFolder(), this));
 							InstanceConfigurationsChanged = true;
 						}
@@ -200,11 +200,11 @@ namespace DraneLia
 							// The dialog edits a clone, so Cancel leaves the instance's
 							// configuration untouched.
 							XmlItem config = p.Configuration.Clone();
-							InstanceOptions numw = new InstanceOptions(config, ProcessorsList, p);
-							numw.instancename = config.name;
-							if (numw.ShowDialog() ?? false)
+							InstanceOptions instanceOptions = new InstanceOptions(config, ProcessorsList, p);
+							instanceOptions.instancename = config.name;
+							if (instanceOptions.ShowDialog() ?? false)
 							{
-								config.name = numw.instancename;
+								config.name = instanceOptions.instancename;
 								p.Configuration = config;
 								InstanceConfigurationsChanged = true;
 							}
@@ -222,7 +222,7 @@ namespace DraneLia
 								Match match = regKey.Match(oldInstanceName);
 								if (match.Success) oldInstanceName = match.Groups[1].Value ?? "";
 
-								int refinder = 0;
+								int maxCopyIndex = 0;
 								// The base is escaped so it matches literally, and case is
 								// ignored, so "mix (7)" also counts.
 								Regex regKey2 = new Regex(String.Format(@"^{0} \(([0-9]+)\)$", Regex.Escape(oldInstanceName)), RegexOptions.IgnoreCase);
@@ -231,13 +231,13 @@ namespace DraneLia
 									Match match2 = regKey2.Match(item.Title);
 									if (match2.Success)
 									{
-										int v0 = int.Parse(match2.Groups[1].Value);
-										if (v0 > refinder) refinder = v0;
+										int copyIndex = int.Parse(match2.Groups[1].Value);
+										if (copyIndex > maxCopyIndex) maxCopyIndex = copyIndex;
 									}
 								}
 
 								XmlItem config2 = p.Configuration.Clone();
-								config2.name = String.Format("{0} ({1})", oldInstanceName, refinder + 1);
+								config2.name = String.Format("{0} ({1})", oldInstanceName, maxCopyIndex + 1);
 								ProcessorsList.Add(new Processor(config2, AppSettings.InstancesFileFolder(), this));
 								InstanceConfigurationsChanged = true;
 							}

@@ -248,13 +248,13 @@ namespace DraneLia
 
 			        case "aac":
 
-				        int aacObjectype = m_configuration.GetInt("aac_objecttype", 0);
+				        int aacObjectType = m_configuration.GetInt("aac_objecttype", 0);
 				        int aacTransport = m_configuration.GetInt("aac_transport", 2);
-				        string aacBitrateOptions = AacBitrateOptions.GetFormatByIndex((uint)aacObjectype);
-				        string aacTransportOptions = AacBitrateOptions.GetTransportByIndex((uint)aacTransport);
+				        string aacFormat = AacBitrateOptions.GetFormatByIndex((uint)aacObjectType);
+				        string aacTransportName = AacBitrateOptions.GetTransportByIndex((uint)aacTransport);
 				        int aacBitrate  = m_configuration.GetInt("aac_bitratekbps", 56);
 				        int aacChannels = m_configuration.GetInt("aac_channels", 2);
-				        return String.Format("{0}: {1} kbps, {2}, {3}", aacBitrateOptions, aacBitrate, (aacChannels == 1 ? "mono" : "stereo"), aacTransportOptions);
+				        return String.Format("{0}: {1} kbps, {2}, {3}", aacFormat, aacBitrate, (aacChannels == 1 ? "mono" : "stereo"), aacTransportName);
     			
 			        case "pcm":
 				        return "PCM: 44100 Hz, 16-bit, stereo";

@@ -1224,9 +1224,9 @@ namespace DraneLia
 
                Children.Add(indic);
 
-                this.MouseLeftButtonDown += new MouseButtonEventHandler(MySlider_MouseLeftButtonDown);
-                this.MouseLeftButtonUp += new MouseButtonEventHandler(MySlider_MouseLeftButtonUp);
-                this.MouseMove += new MouseEventHandler(MySlider_MouseMove);
+                this.MouseLeftButtonDown += new MouseButtonEventHandler(Fader_MouseLeftButtonDown);
+                this.MouseLeftButtonUp += new MouseButtonEventHandler(Fader_MouseLeftButtonUp);
+                this.MouseMove += new MouseEventHandler(Fader_MouseMove);
 
                 SetValue(Canvas.LeftProperty, (double)x);
                 SetValue(Canvas.TopProperty, (double)y);
@@ -1282,7 +1282,7 @@ namespace DraneLia
                 knob.SetValue(Canvas.LeftProperty, knobX);
             }
 
-            private void MySlider_MouseMove(object sender, MouseEventArgs e)
+            private void Fader_MouseMove(object sender, MouseEventArgs e)
             {
                 if (bTracking)
                 {
@@ -1291,7 +1291,7 @@ namespace DraneLia
                 }
             }
 
-            private void MySlider_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+            private void Fader_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
             {
                 // Releasing capture and clearing bTracking together end the drag. Moves made
                 // without the button held change nothing.
@@ -1299,7 +1299,7 @@ namespace DraneLia
                 bTracking = false;
             }
 
-            private void MySlider_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+            private void Fader_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
             {
                 // Capturing the mouse keeps MouseMove events arriving while the pointer is dragged
                 // outside the fader, so the knob can be pulled to either end.
@@ -1337,7 +1337,7 @@ namespace DraneLia
 
             int leftBtnX;
             int rightBtnX;
-            bool rigthBtnDown;
+            bool rightBtnDown;
             bool leftBtnDown;
             uint ctx;
 
@@ -1441,7 +1441,7 @@ namespace DraneLia
 
             void btnRight_MouseLeave(object sender, MouseEventArgs e)
             {
-                rigthBtnDown = false;
+                rightBtnDown = false;
                 btnRight.SetValue(Canvas.LeftProperty, (double)(rightBtnX));
                 btnRight.SetValue(Canvas.TopProperty, 0.0);
             }
@@ -1457,11 +1457,11 @@ namespace DraneLia
             {
                 // Only a release on the button that was pressed changes the option. Leaving the
                 // button clears the down flag, so dragging off cancels.
-                if (rigthBtnDown && nOption < options.Length - 1)
+                if (rightBtnDown && nOption < options.Length - 1)
                 {
                     ++nOption;
                     indic.Text = options[nOption];
-                    rigthBtnDown = false;
+                    rightBtnDown = false;
                     btnRight.SetValue(Canvas.LeftProperty, (double)(rightBtnX));
                     btnRight.SetValue(Canvas.TopProperty, 0.0);
 
@@ -1476,7 +1476,7 @@ namespace DraneLia
                 // past the end.
                 if (nOption < options.Length - 1)
                 {
-                    rigthBtnDown = true;
+                    rightBtnDown = true;
                     // The pressed look is the image shifted one pixel right and one down.
                     btnRight.SetValue(Canvas.LeftProperty, (double)(rightBtnX + 1));
                     btnRight.SetValue(Canvas.TopProperty, 1.0);
